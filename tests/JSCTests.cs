@@ -1,0 +1,81 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace NorteTo.Web.Tests{
+	public class JSCTests
+	{
+		private const string Header = "/*Compressed by JSC Version 1.0.0\nNorteTo http://www.norteto.example*/\n\n";
+
+		private const string Input = "// adds two numbers\nfunction add(a, b)\n{\n    var sum = a + b; /* the sum */\n    return sum;\n}\n"
+			+ "var url = \"http://example.com/a b\";\nvar re = /a b+/g;\n"
+			+ "if (typeof url == \"string\") { x = new Date(); } else if (url in y) { x = null; }\nvar n = add(2, 3);\n";
+
+		private const string Body = "function add(a,b){var sum=a+b;return sum;};var url=\"http://example.com/a b\";var re=/a b+/g;"
+			+ "if(typeof url==\"string\"){x=new Date();}else if(url in y){x=null;}var n=add(2,3);";
+
+		// Runs "dotnet JSC.dll <args>" in a new temporary folder, as a user would, with in.js
+		// holding the given input.
+		private static (string dir, string stdout, int exitCode) Run(string input, params string[] args){
+			string dir = Path.Combine(Path.GetTempPath(), "jsc-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			File.WriteAllText(Path.Combine(dir, "in.js"), input);
+
+			ProcessStartInfo info = new ProcessStartInfo("dotnet");
+			info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "JSC.dll"));
+			foreach(string arg in args){ info.ArgumentList.Add(arg); }
+			info.WorkingDirectory = dir;
+			info.RedirectStandardOutput = true;
+			using(Process process = Process.Start(info)){
+				string stdout = process.StandardOutput.ReadToEnd();
+				process.WaitForExit();
+				return (dir, stdout, process.ExitCode);
+			}
+		}
+
+		private static string Compress(string input){
+			var run = Run(input, "in.js", "out.js");
+			Assert.Equal(0, run.exitCode);
+			string output = File.ReadAllText(Path.Combine(run.dir, "out.js"));
+			Assert.StartsWith(Header, output);
+			return output.Substring(Header.Length);
+		}
+
+		[Fact]
+		public void PrintsUsageForNoArgumentsOrMoreThanTwo(){
+			foreach(string[] args in new[]{ new string[0], new[]{ "a.js", "b.js", "c.js" } }){
+				var run = Run("", args);
+				Assert.Equal(0, run.exitCode);
+				Assert.Contains("JSC (JavaScript Compressor) Version 1.0.0", run.stdout);
+				Assert.Contains("JSC <input-javascript-file> [<output-javascript-file>]", run.stdout);
+				Assert.Contains("JSC MyJavascriptInputFile.js MyJavascriptOutputFile.js", run.stdout);
+				Assert.Contains("JSC MyJavascriptInputFile.js\n", run.stdout);
+			}
+		}
+
+		[Fact]
+		public void WritesNamedOutput(){
+			Assert.Equal(Body, Compress(Input));
+		}
+
+		[Fact]
+		public void WritesDefaultOutputNamedForToday(){
+			var run = Run(Input, "in.js");
+			Assert.Equal(0, run.exitCode);
+			string file = Path.Combine(run.dir, "jsc-compressed-" + DateTime.Now.ToString("MM-dd-yyyy") + ".js");
+			Assert.Equal(Header + Body, File.ReadAllText(file));
+		}
+
+		[Fact]
+		public void ReportsUnreadableInputAndUnwritableOutput(){
+			var run = Run("", "missing.js", "out.js");
+			Assert.Equal(1, run.exitCode);
+			Assert.StartsWith("Exception in JSC at ReadInputFile : ", run.stdout);
+
+			run = Run("var a = 1;", "in.js", Path.Combine("no-such-folder", "out.js"));
+			Assert.Equal(1, run.exitCode);
+			Assert.StartsWith("Exception in JSC at WriteOutputFile : ", run.stdout);
+		}
+	}
+}
