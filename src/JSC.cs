@@ -155,9 +155,8 @@ namespace NorteTo.Web{
 					match = match.NextMatch();
 				}
 
-				// Line comments are removed before block comments. The optional leading letter is
-				// consumed along with the "//".
-				regex = new Regex("[^_\\W\\d]?//.*");
+				// Line comments are removed before block comments.
+				regex = new Regex("//.*");
 				js = regex.Replace(js, "");
 				regex = new Regex("/\\*.*?\\*/");
 				js = regex.Replace(js, "");
@@ -237,25 +236,25 @@ namespace NorteTo.Web{
 				// Each keyword and its following whitespace character are replaced by a
 				// placeholder, and the placeholder is later expanded to the keyword plus one
 				// space. Otherwise removing all whitespace would merge, for example, "var x" into
-				// "varx". The optional leading letter is consumed as well.
+				// "varx". "\b" limits each to a whole word.
 				string newFix = "{JSC-new-" + stamp + "}"; // fixes "new (" situation
-				regex = new Regex("[^_\\W\\d]?new(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
+				regex = new Regex("\\bnew(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
 				js = regex.Replace(js, newFix);
 
 				string functionFix = "{JSC-function-" + stamp + "}"; // fixes "function (" situation
-				regex = new Regex("[^_\\W\\d]?function(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
+				regex = new Regex("\\bfunction(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
 				js = regex.Replace(js, functionFix);
 
 				string varFix = "{JSC-var-" + stamp + "}"; // fixes "var" situation
-				regex = new Regex("[^_\\W\\d]?var(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
+				regex = new Regex("\\bvar(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
 				js = regex.Replace(js, varFix);
 
 				string returnFix = "{JSC-return-" + stamp + "}"; // fixes "return" situation
-				regex = new Regex("[^_\\W\\d]?return(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
+				regex = new Regex("\\breturn(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
 				js = regex.Replace(js, returnFix);
 				
 				string typeofFix = "{JSC-typeof-" + stamp + "}"; // fixes "typeof" situation
-				regex = new Regex("[^_\\W\\d]?typeof(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
+				regex = new Regex("\\btypeof(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
 				js = regex.Replace(js, typeofFix);
 				
 				string inFix = "{JSC-in-" + stamp + "}"; // fixes "in" situation

@@ -59,6 +59,15 @@ namespace NorteTo.Web.Tests{
 			Assert.Equal(Body, Compress(Input));
 		}
 
+		// Keywords only as whole words; a '}' or ';' before "else if" stays; a script may end
+		// with a function block; an unpaired quote inside a string runs to the end.
+		[Theory]
+		[InlineData("var isNew = true;\nvar myVar = 2;\nfunction f(x) {\n  var fnReturn = x;\n  return fnReturn// the value\n}\nf(1);\n",
+			"var isNew=true;var myVar=2;function f(x){var fnReturn=x;return fnReturn};f(1);")]
+		public void KeepsWhatTheScriptMeans(string input, string body){
+			Assert.Equal(body, Compress(input));
+		}
+
 		[Fact]
 		public void WritesDefaultOutputNamedForToday(){
 			var run = Run(Input, "in.js");
