@@ -264,7 +264,7 @@ namespace NorteTo.Web{
 				js = regex.Replace(js, inFix);
 				
 				string elseIfFix = "{JSC-elseif-" + stamp + "}"; // fixes "else if" situation
-				regex = new Regex("(\\s|\\n|\\r|}|;)?else(\\s|\\r|\\n)+if",RegexOptions.IgnoreCase);
+				regex = new Regex("(\\s|\\n|\\r)?else(\\s|\\r|\\n)+if",RegexOptions.IgnoreCase);
 				js = regex.Replace(js, elseIfFix);
 				
 				// From this point on the text holds no whitespace at all. Only the placeholders

@@ -64,6 +64,8 @@ namespace NorteTo.Web.Tests{
 		[Theory]
 		[InlineData("var isNew = true;\nvar myVar = 2;\nfunction f(x) {\n  var fnReturn = x;\n  return fnReturn// the value\n}\nf(1);\n",
 			"var isNew=true;var myVar=2;function f(x){var fnReturn=x;return fnReturn};f(1);")]
+		[InlineData("if (a) { b = 1; }else if (c) { b = 2; }\nif (a) b = 1;else if (c) b = 2;\n",
+			"if(a){b=1;}else if(c){b=2;}if(a)b=1;else if(c)b=2;")]
 		public void KeepsWhatTheScriptMeans(string input, string body){
 			Assert.Equal(body, Compress(input));
 		}
