@@ -110,9 +110,10 @@ namespace NorteTo.Web{
 									if(bc==0) found=true;
 								}
 
-								c=js[p++];
+								// The end of the text reads as ';': nothing follows the block.
+								c = p < js.Length ? js[p++] : ';';
 								while(lineSeparatorChars.IndexOf(c) >= 0){
-									c=js[p++];
+									c = p < js.Length ? js[p++] : ';';
 								}
 
 								// Inserts only when the block is not already followed by ';', ','

@@ -66,6 +66,8 @@ namespace NorteTo.Web.Tests{
 			"var isNew=true;var myVar=2;function f(x){var fnReturn=x;return fnReturn};f(1);")]
 		[InlineData("if (a) { b = 1; }else if (c) { b = 2; }\nif (a) b = 1;else if (c) b = 2;\n",
 			"if(a){b=1;}else if(c){b=2;}if(a)b=1;else if(c)b=2;")]
+		[InlineData("var a = 1;\nfunction f(x)\n{\n  return x;\n}", "var a=1;function f(x){return x;}")]
+		[InlineData("var a = 1;\nfunction f(x)\n{\n  return x;\n}\n", "var a=1;function f(x){return x;}")]
 		public void KeepsWhatTheScriptMeans(string input, string body){
 			Assert.Equal(body, Compress(input));
 		}
