@@ -184,7 +184,7 @@ namespace NorteTo.Web{
 								break;
 							}
 						}
-						string value = js.Substring(beginIndex, (++i)-beginIndex);
+						string value = js.Substring(beginIndex, Math.Min(++i, js.Length)-beginIndex);
 						string key = "{JSC-string-" + stamp + ":" + (index2++) + "}";
 						stringList2.Add(new JscObject(key, value));
 					}
@@ -198,7 +198,7 @@ namespace NorteTo.Web{
 								break;
 							}
 						}
-						string value = js.Substring(beginIndex, (++ii)-beginIndex);
+						string value = js.Substring(beginIndex, Math.Min(++ii, js.Length)-beginIndex);
 						string key = "{JSC-string-" + stamp + ":" + (index2++) + "}";
 						stringList2.Add(new JscObject(key, value));
 					}

@@ -68,6 +68,7 @@ namespace NorteTo.Web.Tests{
 			"if(a){b=1;}else if(c){b=2;}if(a)b=1;else if(c)b=2;")]
 		[InlineData("var a = 1;\nfunction f(x)\n{\n  return x;\n}", "var a=1;function f(x){return x;}")]
 		[InlineData("var a = 1;\nfunction f(x)\n{\n  return x;\n}\n", "var a=1;function f(x){return x;}")]
+		[InlineData("var msg = \"Don't panic\";\nalert(msg);\n", "var msg=\"Don't panic\";alert(msg);")]
 		public void KeepsWhatTheScriptMeans(string input, string body){
 			Assert.Equal(body, Compress(input));
 		}
