@@ -4,7 +4,7 @@ using System.IO;
 using Xunit;
 
 namespace NorteTo.Web.Tests{
-	public class JSCTests
+	public class JSCTests : IDisposable
 	{
 		private const string Header = "/*Compressed by JSC Version 1.0.0\nNorteTo http://www.norteto.example*/\n\n";
 
@@ -15,10 +15,16 @@ namespace NorteTo.Web.Tests{
 		private const string Body = "function add(a,b){var sum=a+b;return sum;};var url=\"http://example.com/a b\";var re=/a b+/g;"
 			+ "if(typeof url==\"string\"){x=new Date();}else if(url in y){x=null;}var n=add(2,3);";
 
-		// Runs "dotnet JSC.dll <args>" in a new temporary folder, as a user would, with in.js
+		// Each test's temporary working folder, deleted when the test ends.
+		private readonly string dir = Path.Combine(Path.GetTempPath(), "jsc-" + Guid.NewGuid().ToString("N"));
+
+		public void Dispose(){
+			if(Directory.Exists(dir)){ Directory.Delete(dir, true); }
+		}
+
+		// Runs "dotnet JSC.dll <args>" in the test's temporary folder, as a user would, with in.js
 		// holding the given input.
-		private static (string dir, string stdout, int exitCode) Run(string input, params string[] args){
-			string dir = Path.Combine(Path.GetTempPath(), "jsc-" + Guid.NewGuid().ToString("N"));
+		private (string stdout, int exitCode) Run(string input, params string[] args){
 			Directory.CreateDirectory(dir);
 			File.WriteAllText(Path.Combine(dir, "in.js"), input);
 
@@ -30,14 +36,14 @@ namespace NorteTo.Web.Tests{
 			using(Process process = Process.Start(info)){
 				string stdout = process.StandardOutput.ReadToEnd();
 				process.WaitForExit();
-				return (dir, stdout, process.ExitCode);
+				return (stdout, process.ExitCode);
 			}
 		}
 
-		private static string Compress(string input){
+		private string Compress(string input){
 			var run = Run(input, "in.js", "out.js");
 			Assert.Equal(0, run.exitCode);
-			string output = File.ReadAllText(Path.Combine(run.dir, "out.js"));
+			string output = File.ReadAllText(Path.Combine(dir, "out.js"));
 			Assert.StartsWith(Header, output);
 			return output.Substring(Header.Length);
 		}
@@ -77,7 +83,7 @@ namespace NorteTo.Web.Tests{
 		public void WritesDefaultOutputNamedForToday(){
 			var run = Run(Input, "in.js");
 			Assert.Equal(0, run.exitCode);
-			string file = Path.Combine(run.dir, "jsc-compressed-" + DateTime.Now.ToString("MM-dd-yyyy") + ".js");
+			string file = Path.Combine(dir, "jsc-compressed-" + DateTime.Now.ToString("MM-dd-yyyy") + ".js");
 			Assert.Equal(Header + Body, File.ReadAllText(file));
 		}
 
