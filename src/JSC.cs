@@ -116,10 +116,11 @@ namespace NorteTo.Web{
 									c = p < js.Length ? js[p++] : ';';
 								}
 
-								// Inserts only when the block is not already followed by ';', ','
+								// Inserts only when the block is not already followed by what continues
+								// the statement: ';', ',', ']', '}', '.', '(', ':'
 								// or ')'. For example "function f(){}\nx=1" becomes "function
 								// f(){};\nx=1".
-								if(c!=';' && c!=',' && c!=')'){
+								if(";,)]}.(:".IndexOf(c) < 0){
 									js = js.Insert(p-1, ";");
 								}
 							}
@@ -131,7 +132,7 @@ namespace NorteTo.Web{
 					Environment.Exit(1);
 				}
 
-				Regex regex = new Regex("\".*//.*\"");
+				Regex regex = new Regex("(?<=^[^\"\\n]*(\"[^\"\\n]*\"[^\"\\n]*)*)\"[^\"\\n]*//[^\"\\n]*\"",RegexOptions.Multiline);
 				Match match = regex.Match(js);
 				ArrayList stringList = new ArrayList();
 				int index = 0;
@@ -156,10 +157,11 @@ namespace NorteTo.Web{
 					match = match.NextMatch();
 				}
 
-				// Line comments are removed before block comments.
-				regex = new Regex("//.*");
-				js = regex.Replace(js, "");
-				regex = new Regex("/\\*.*?\\*/");
+				// Line comments are removed before block comments. String literals and block
+				// comments met first are kept whole, so a "//" inside them stays.
+				regex = new Regex("(\"(\\\\.|[^\"\\\\\\n])*\"|'(\\\\.|[^'\\\\\\n])*'|/\\*[\\s\\S]*?\\*/)|//.*");
+				js = regex.Replace(js, "$1");
+				regex = new Regex("/\\*.*?\\*/",RegexOptions.Singleline);
 				js = regex.Replace(js, "");
 					
 				// Masked strings are restored before the full quote scan, which must see their
@@ -174,7 +176,7 @@ namespace NorteTo.Web{
 				// Records every double-quoted literal, including its quotes, up to the next quote
 				// not preceded by a backslash. An unterminated quote runs to the end of the input.
 				// Single-quoted literals are then recorded with the same counter, so keys from
-				// both scans never collide.
+				// both scans never collide. Each scan steps over literals of the other kind.
 				for(int i = 0; i < js.Length; i++){
 					if(js[i] == '\"'){
 						int beginIndex = i;
@@ -187,6 +189,9 @@ namespace NorteTo.Web{
 						string value = js.Substring(beginIndex, Math.Min(++i, js.Length)-beginIndex);
 						string key = "{JSC-string-" + stamp + ":" + (index2++) + "}";
 						stringList2.Add(new JscObject(key, value));
+					}
+					else if(js[i] == '\''){
+						while(++i < js.Length && (js[i] != '\'' || js[i-1] == '\\')){}
 					}
 				}
 				for(int ii = 0; ii < js.Length; ii++){
@@ -201,6 +206,9 @@ namespace NorteTo.Web{
 						string value = js.Substring(beginIndex, Math.Min(++ii, js.Length)-beginIndex);
 						string key = "{JSC-string-" + stamp + ":" + (index2++) + "}";
 						stringList2.Add(new JscObject(key, value));
+					}
+					else if(js[ii] == '\"'){
+						while(++ii < js.Length && (js[ii] != '\"' || js[ii-1] == '\\')){}
 					}
 				}
 				// Strings are masked so that whitespace removal and keyword placeholders never
@@ -239,41 +247,41 @@ namespace NorteTo.Web{
 				// space. Otherwise removing all whitespace would merge, for example, "var x" into
 				// "varx". "\b" limits each to a whole word.
 				string newFix = "{JSC-new-" + stamp + "}"; // fixes "new (" situation
-				regex = new Regex("\\bnew(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
+				regex = new Regex("\\bnew(\\t|\\r|\\n|\\s){1}");
 				js = regex.Replace(js, newFix);
 
 				string functionFix = "{JSC-function-" + stamp + "}"; // fixes "function (" situation
-				regex = new Regex("\\bfunction(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
+				regex = new Regex("\\bfunction(\\t|\\r|\\n|\\s){1}");
 				js = regex.Replace(js, functionFix);
 
 				string varFix = "{JSC-var-" + stamp + "}"; // fixes "var" situation
-				regex = new Regex("\\bvar(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
+				regex = new Regex("\\bvar(\\t|\\r|\\n|\\s){1}");
 				js = regex.Replace(js, varFix);
 
 				string returnFix = "{JSC-return-" + stamp + "}"; // fixes "return" situation
-				regex = new Regex("\\breturn(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
+				regex = new Regex("\\breturn(\\t|\\r|\\n|\\s){1}");
 				js = regex.Replace(js, returnFix);
 				
 				string typeofFix = "{JSC-typeof-" + stamp + "}"; // fixes "typeof" situation
-				regex = new Regex("\\btypeof(\\t|\\r|\\n|\\s){1}",RegexOptions.IgnoreCase);
+				regex = new Regex("\\btypeof(\\t|\\r|\\n|\\s){1}");
 				js = regex.Replace(js, typeofFix);
 				
 				string inFix = "{JSC-in-" + stamp + "}"; // fixes "in" situation
 				// "\b" limits this to a standalone "in" followed by a space. It is restored with a
 				// space on both sides.
-				regex = new Regex("\\bin ",RegexOptions.IgnoreCase);
+				regex = new Regex("\\bin ");
 				js = regex.Replace(js, inFix);
 				
 				string elseIfFix = "{JSC-elseif-" + stamp + "}"; // fixes "else if" situation
-				regex = new Regex("(\\s|\\n|\\r)?else(\\s|\\r|\\n)+if",RegexOptions.IgnoreCase);
+				regex = new Regex("(\\s|\\n|\\r)?else(\\s|\\r|\\n)+if");
 				js = regex.Replace(js, elseIfFix);
 				
-				// From this point on the text holds no whitespace at all. Only the placeholders
+				// From this point on only one space is left where two words meet. The placeholders
 				// restore the spaces keywords need.
-				regex = new Regex("(\\n|\\r)");
+				regex = new Regex("(?<![\\w$])\\s+|(?>\\s+)(?![\\w$]|\\{JSC-(new|function|var|return|typeof)-)");
 				js = regex.Replace(js, "");
 				regex = new Regex("\\s",RegexOptions.IgnoreCase);
-				js = regex.Replace(js, "");
+				js = regex.Replace(js, " ");
 				
 				regex = new Regex(newFix);
 				js = regex.Replace(js, "new ");

@@ -65,8 +65,9 @@ namespace NorteTo.Web.Tests{
 			Assert.Equal(Body, Compress(Input));
 		}
 
-		// Keywords only as whole words; a '}' or ';' before "else if" stays; a script may end
-		// with a function block; an unpaired quote inside a string runs to the end.
+		// Keywords only as whole words and in lower case; a '}' or ';' before "else if" stays; a
+		// script may end with a function block; a quote of the other kind inside a string; no ';'
+		// where the statement goes on; "//" inside strings and comments; one space between words.
 		[Theory]
 		[InlineData("var isNew = true;\nvar myVar = 2;\nfunction f(x) {\n  var fnReturn = x;\n  return fnReturn// the value\n}\nf(1);\n",
 			"var isNew=true;var myVar=2;function f(x){var fnReturn=x;return fnReturn};f(1);")]
@@ -75,6 +76,14 @@ namespace NorteTo.Web.Tests{
 		[InlineData("var a = 1;\nfunction f(x)\n{\n  return x;\n}", "var a=1;function f(x){return x;}")]
 		[InlineData("var a = 1;\nfunction f(x)\n{\n  return x;\n}\n", "var a=1;function f(x){return x;}")]
 		[InlineData("var msg = \"Don't panic\";\nalert(msg);\n", "var msg=\"Don't panic\";alert(msg);")]
+		[InlineData("var o = {\n  f: function (x) {\n    return x;\n  }\n};\nvar a = [\n  function () {\n  }\n];\nvar g = function () {\n}.bind(this);\n"
+			+ "var r = function () {\n  return 1;\n}();\nvar t = c ? function () {\n} : null;\n",
+			"var o={f:function (x){return x;}};var a=[function (){}];var g=function (){}.bind(this);var r=function (){return 1;}();var t=c?function (){}:null;")]
+		[InlineData("var u = 'http://x.com/a'; // it's\n/*\n * see\n * http://x.com */\nalert(\"hi\"); // say \"bye\"\nvar b = 1;\n",
+			"var u='http://x.com/a';alert(\"hi\");var b=1;")]
+		[InlineData("var m = \"Don't\";\nvar s = 'say \"hi\" now';\nvar t = 1;\n", "var m=\"Don't\";var s='say \"hi\" now';var t=1;")]
+		[InlineData("New = 2;\nif (a)\n  x();\nelse\n  y();\nswitch (x) { case 1: throw new Error(\"e\"); }\ndelete o.p;\nif (o instanceof Date) z();\n",
+			"New=2;if(a)x();else y();switch(x){case 1:throw new Error(\"e\");}delete o.p;if(o instanceof Date)z();")]
 		public void KeepsWhatTheScriptMeans(string input, string body){
 			Assert.Equal(body, Compress(input));
 		}
