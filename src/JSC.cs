@@ -244,8 +244,8 @@ namespace NorteTo.Web{
 
 				// Each keyword and its following whitespace character are replaced by a
 				// placeholder, and the placeholder is later expanded to the keyword plus one
-				// space. Otherwise removing all whitespace would merge, for example, "var x" into
-				// "varx". "\b" limits each to a whole word.
+				// space, even where no word follows, as in "function (". The whitespace pass
+				// keeps a space between a word and a placeholder. "\b" limits each to a word.
 				string newFix = "{JSC-new-" + stamp + "}"; // fixes "new (" situation
 				regex = new Regex("\\bnew(\\t|\\r|\\n|\\s){1}");
 				js = regex.Replace(js, newFix);
