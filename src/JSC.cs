@@ -180,8 +180,7 @@ namespace NorteTo.Web{
 				for(int i = 0; i < js.Length; i++){
 					if(js[i] == '\"'){
 						int beginIndex = i;
-						bool exit = true;
-						while(exit && ++i < js.Length){
+						while(++i < js.Length){
 							if(js[i] == '\"' && js[i-1] != '\\'){
 								break;
 							}
@@ -197,8 +196,7 @@ namespace NorteTo.Web{
 				for(int ii = 0; ii < js.Length; ii++){
 					if(js[ii] == '\''){
 						int beginIndex = ii;
-						bool exit = true;
-						while(exit && ++ii < js.Length){
+						while(++ii < js.Length){
 							if(js[ii] == '\'' && js[ii-1] != '\\'){
 								break;
 							}
