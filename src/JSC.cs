@@ -171,8 +171,8 @@ namespace NorteTo.Web{
 					js = js.Replace(jo.Key, jo.Value);
 				}
 
-				int index2 = 0;
-				ArrayList stringList2 = new ArrayList();
+				int literalIndex = 0;
+				ArrayList literalList = new ArrayList();
 				// Records every double-quoted literal, including its quotes, up to the next quote
 				// not preceded by a backslash. An unterminated quote runs to the end of the input.
 				// Single-quoted literals are then recorded with the same counter, so keys from
@@ -186,8 +186,8 @@ namespace NorteTo.Web{
 							}
 						}
 						string value = js.Substring(beginIndex, Math.Min(++i, js.Length)-beginIndex);
-						string key = "{JSC-string-" + stamp + ":" + (index2++) + "}";
-						stringList2.Add(new JscObject(key, value));
+						string key = "{JSC-string-" + stamp + ":" + (literalIndex++) + "}";
+						literalList.Add(new JscObject(key, value));
 					}
 					else if(js[i] == '\''){
 						while(++i < js.Length && (js[i] != '\'' || js[i-1] == '\\')){}
@@ -202,8 +202,8 @@ namespace NorteTo.Web{
 							}
 						}
 						string value = js.Substring(beginIndex, Math.Min(++ii, js.Length)-beginIndex);
-						string key = "{JSC-string-" + stamp + ":" + (index2++) + "}";
-						stringList2.Add(new JscObject(key, value));
+						string key = "{JSC-string-" + stamp + ":" + (literalIndex++) + "}";
+						literalList.Add(new JscObject(key, value));
 					}
 					else if(js[ii] == '\"'){
 						while(++ii < js.Length && (js[ii] != '\"' || js[ii-1] == '\\')){}
@@ -211,7 +211,7 @@ namespace NorteTo.Web{
 				}
 				// Strings are masked so that whitespace removal and keyword placeholders never
 				// touch their contents.
-				foreach(JscObject jo in stringList2){
+				foreach(JscObject jo in literalList){
 					js = js.Replace(jo.Value, jo.Key);
 				}
 				
@@ -303,7 +303,7 @@ namespace NorteTo.Web{
 					js = js.Replace(de.Key as string, de.Value as string);
 				}
 				
-				foreach(JscObject jo in stringList2){
+				foreach(JscObject jo in literalList){
 					js = js.Replace(jo.Key, jo.Value);
 				}
 			}
